@@ -1,0 +1,7 @@
+namespace Valmebex.Communications.FTP
+{
+    public enum ActiveModePort
+    {
+        RandomPort, PortRange, SpecificPort
+    }
+}

@@ -1,0 +1,10 @@
+namespace Valmebex.Communications.FTP.Commands
+{
+    public class ABOR : FtpCommand
+    {
+        public ABOR()
+            : base("ABOR", FtpCodes.ClosingDataConnection)
+        {
+        }
+    }
+}

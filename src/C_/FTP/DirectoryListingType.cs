@@ -1,0 +1,4 @@
+namespace Valmebex.Communications.FTP.Storage
+{
+    public enum DirectoryListingType { Unknown, LIST, MLSD };
+}

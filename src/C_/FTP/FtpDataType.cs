@@ -1,0 +1,4 @@
+namespace Valmebex.Communications.FTP.Commands
+{
+    public enum FtpDataType { None, Write, Read }
+}

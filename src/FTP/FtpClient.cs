@@ -961,7 +961,7 @@ namespace Valmebex.Communications.FTP
 
                                 //Flush and close the streams
                                 buffer.Flush();
-                                dataClient.Client.Close();
+                                dataClient.Client?.Close();
                                 dataClient.Close();
                             }
                         }
@@ -1593,7 +1593,7 @@ namespace Valmebex.Communications.FTP
             X509CertificateCollection myClientCertificates = new X509CertificateCollection();
 
             //Dot Net 3.0 SP1 apparently may break backwards compatibility - realizing this must be explicit.
-            sslStream.AuthenticateAsClient(m_FtpClientSettings.ServerName, myClientCertificates, SslProtocols.Default, false);
+            sslStream.AuthenticateAsClient(m_FtpClientSettings.ServerName, myClientCertificates, SslProtocols.Tls12, false);
 
             //If we secured the control stream we want to setup streams otherwise setup our data stream
             if (IsControl)

@@ -255,5 +255,124 @@ namespace Valmebex.Communications.FTP.Tests
 
             Assert.Contains("a.txt", Encoding.UTF8.GetString(names.ToArray()));
         }
+
+        private static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
+        private static void AssertListsInMode(FtpServers servers, string server, string expectedCommand, Action<FtpClientSettings> configure)
+        {
+            FtpClient client = servers.Connect(server, "modes", configure);
+            List<string> commands = LogCommands(client);
+            File.WriteAllText(servers.Local("modes/a.txt"), "a");
+
+            Assert.True(client.ListDirectory("/modes", out List<FtpStorage> listing), "" + client.GetLastException());
+            client.Close();
+
+            Assert.Equal("a.txt", Assert.Single(listing).Name);
+            Assert.StartsWith(expectedCommand, commands.First());
+        }
+
+        [Fact]
+        public void TransferModes()
+        {
+            AssertListsInMode(m_Servers, "list", "PASV", settings => { });
+            AssertListsInMode(m_Servers, "ipv6", "EPSV", settings => { });
+            AssertListsInMode(m_Servers, "ipv6", "EPRT |2|::1|", settings => settings.UseActiveMode = true);
+            AssertListsInMode(m_Servers, "list", "PORT 127,0,0,1,", settings => settings.UseActiveMode = true);
+            AssertListsInMode(m_Servers, "list", "PORT 127,0,0,1,156,", settings =>
+            {
+                settings.UseActiveMode = true;
+                settings.ActiveModePortBehavior = ActiveModePort.PortRange;
+                settings.ActivePortRangeMinimum = 40000;
+                settings.ActivePortRangeMaximum = 40100;
+            });
+
+            int port = FreePort();
+            AssertListsInMode(m_Servers, "list", string.Format("PORT 127,0,0,1,{0},{1}", port >> 8, port & 0xFF), settings =>
+            {
+                settings.UseActiveMode = true;
+                settings.ActiveModePortBehavior = ActiveModePort.SpecificPort;
+                settings.ActiveModePort = port;
+            });
+        }
+
+        [Fact]
+        public void ActiveModeAsksForTheExternalAddress()
+        {
+            HttpListener answer = new HttpListener();
+            int port = FreePort();
+            answer.Prefixes.Add(string.Format("http://127.0.0.1:{0}/ip/", port));
+            answer.Start();
+            answer.GetContextAsync().ContinueWith(request =>
+            {
+                byte[] body = Encoding.ASCII.GetBytes("127.0.0.1");
+                request.Result.Response.OutputStream.Write(body, 0, body.Length);
+                request.Result.Response.Close();
+            });
+
+            AssertListsInMode(m_Servers, "list", "PORT 127,0,0,1,", settings =>
+            {
+                settings.UseActiveMode = true;
+                settings.UseExternalIPForActiveMode = true;
+                settings.ExternalIPResources.Add(string.Format("http://127.0.0.1:{0}/ip/", port));
+            });
+            answer.Close();
+
+            FtpClient unanswered = m_Servers.Connect("list", "modes", settings =>
+            {
+                settings.UseActiveMode = true;
+                settings.UseExternalIPForActiveMode = true;
+                settings.ExternalIPResources.Add(string.Format("http://127.0.0.1:{0}/ip/", port));
+            });
+            Assert.False(unanswered.ListDirectory("/modes", out List<FtpStorage> listing));
+            unanswered.Close();
+            Assert.Equal("Could not locate external IP.", unanswered.GetLastException().Message);
+        }
+
+        [Fact]
+        public void PassiveFailureFallsBackToActiveMode()
+        {
+            FtpClient client = m_Servers.Connect("masquerade", "fallback");
+            List<string> commands = LogCommands(client);
+            File.WriteAllText(m_Servers.Local("fallback/a.txt"), "a");
+
+            Assert.True(client.ListDirectory("/fallback", out List<FtpStorage> listing));
+            client.Close();
+
+            Assert.Equal("a.txt", Assert.Single(listing).Name);
+            Assert.Equal("PASV", commands.First());
+            Assert.Contains(commands, command => command.StartsWith("PORT 127,0,0,1,"));
+        }
+
+        [Fact]
+        public void ChangeSettingsClosesAndMovesToTheNewServer()
+        {
+            FtpClient client = m_Servers.Connect("list", "changed");
+            FtpClientSettings mlsd = m_Servers.Settings("mlsd");
+
+            client.ChangeSettings(mlsd);
+            Assert.False(client.IsConnected);
+            Assert.Same(mlsd, client.Settings);
+            Assert.True(client.Connect());
+            Assert.True(client.ListDirectoryRaw("/changed", out string listing, out DirectoryListingType type));
+            client.Close();
+
+            Assert.Equal(DirectoryListingType.MLSD, type);
+        }
+
+        [Fact]
+        public void PathHelpers()
+        {
+            Assert.Equal("a/b/c", FtpClient.PathCombine("/a/", "b", "c/"));
+            Assert.Equal("/c", FtpClient.PathCombine("/", "c"));
+            Assert.Equal("a/b/", FtpClient.FormatPath("a", "b"));
+            Assert.Equal("a/b/f.txt", FtpClient.FormatFilePath("f.txt", "a", "b"));
+        }
 }
 }

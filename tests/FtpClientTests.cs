@@ -256,15 +256,6 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.Contains("a.txt", Encoding.UTF8.GetString(names.ToArray()));
         }
 
-        private static int FreePort()
-        {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            return port;
-        }
-
         private static void AssertListsInMode(FtpServers servers, string server, string expectedCommand, Action<FtpClientSettings> configure)
         {
             FtpClient client = servers.Connect(server, "modes", configure);
@@ -293,7 +284,7 @@ namespace Valmebex.Communications.FTP.Tests
                 settings.ActivePortRangeMaximum = 40100;
             });
 
-            int port = FreePort();
+            int port = FtpServers.FreePort();
             AssertListsInMode(m_Servers, "list", string.Format("PORT 127,0,0,1,{0},{1}", port >> 8, port & 0xFF), settings =>
             {
                 settings.UseActiveMode = true;
@@ -306,7 +297,7 @@ namespace Valmebex.Communications.FTP.Tests
         public void ActiveModeAsksForTheExternalAddress()
         {
             HttpListener answer = new HttpListener();
-            int port = FreePort();
+            int port = FtpServers.FreePort();
             answer.Prefixes.Add(string.Format("http://127.0.0.1:{0}/ip/", port));
             answer.Start();
             answer.GetContextAsync().ContinueWith(request =>

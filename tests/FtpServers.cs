@@ -5,6 +5,7 @@ namespace Valmebex.Communications.FTP.Tests
     using System.Diagnostics;
     using System.IO;
     using System.Net;
+    using System.Net.Sockets;
     using System.Security.Cryptography;
     using System.Security.Cryptography.X509Certificates;
     using Xunit;
@@ -66,17 +67,11 @@ namespace Valmebex.Communications.FTP.Tests
         }
 
         /// <summary>
-        /// A connected client, and a fresh folder of the given name under the server's root.
+        /// A connected client, and a fresh folder of the given name.
         /// </summary>
         public FtpClient Connect(string server, string folder, Action<FtpClientSettings> configure = null)
         {
-            string path = System.IO.Path.Combine(this.Root, folder);
-            if (Directory.Exists(path))
-            {
-                Directory.Delete(path, true);
-            }
-            Directory.CreateDirectory(path);
-
+            Folder(folder);
             FtpClientSettings settings = Settings(server);
             if (configure != null)
             {
@@ -86,6 +81,28 @@ namespace Valmebex.Communications.FTP.Tests
             FtpClient client = new FtpClient(settings);
             Assert.True(client.Connect(), "" + client.GetLastException());
             return client;
+        }
+
+        /// <summary>
+        /// A fresh folder of the given name under the server's root.
+        /// </summary>
+        public void Folder(string folder)
+        {
+            string path = Local(folder);
+            if (Directory.Exists(path))
+            {
+                Directory.Delete(path, true);
+            }
+            Directory.CreateDirectory(path);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         public string Local(string path)

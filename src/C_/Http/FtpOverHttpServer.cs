@@ -142,6 +142,7 @@ namespace Valmebex.Communications.FTP.Http
                     FtpDataCommand command = CommandFromRequest(context.Request);
                     MemoryStream stream = new MemoryStream();
                     FtpReply reply = null;
+                    if (command.DataDirection == FtpDataType.Write) Shared.CopyStream(context.Request.InputStream, stream);
 
                     if (succeeded = client.SendCommand(command, stream))
                     {

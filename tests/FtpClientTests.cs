@@ -5,7 +5,6 @@ namespace Valmebex.Communications.FTP.Tests
     using System.IO;
     using System.Linq;
     using System.Net;
-    using System.Net.Sockets;
     using System.Security.Authentication;
     using System.Text;
     using Valmebex.Communications.FTP.Commands;

@@ -22,11 +22,6 @@ namespace Valmebex.Communications.FTP.Tests
             m_Servers = servers;
         }
 
-        private string FtpUri(string server)
-        {
-            return string.Format("ftp://127.0.0.1:{0}/", m_Servers.Port(server));
-        }
-
         // The server as the program joins it, on a free port, with its address.
         private FtpOverHttpServer Start(string ftpServerUri, out Uri address)
         {
@@ -70,7 +65,7 @@ namespace Valmebex.Communications.FTP.Tests
         public void CommandWithoutDataThenServerInformation()
         {
             m_Servers.Folder("http-none");
-            FtpOverHttpServer server = Start(FtpUri("list"), out Uri address);
+            FtpOverHttpServer server = Start(m_Servers.Uri("list"), out Uri address);
             HttpClient http = Http();
 
             HttpResponseMessage made = Send(http, address, "MKD /http-none/made", FtpDataType.None, "PathNameCreated");
@@ -88,7 +83,7 @@ namespace Valmebex.Communications.FTP.Tests
         public void ReadAndWriteCarryTheBody()
         {
             m_Servers.Folder("http-data");
-            FtpOverHttpServer server = Start(FtpUri("list"), out Uri address);
+            FtpOverHttpServer server = Start(m_Servers.Uri("list"), out Uri address);
             HttpClient http = Http();
             byte[] bytes = Enumerable.Range(0, 70000).Select(i => (byte)(i % 251)).ToArray();
 
@@ -106,7 +101,7 @@ namespace Valmebex.Communications.FTP.Tests
         [Fact]
         public void WrongPasswordAnswers530()
         {
-            FtpOverHttpServer server = Start(FtpUri("list"), out Uri address);
+            FtpOverHttpServer server = Start(m_Servers.Uri("list"), out Uri address);
 
             HttpResponseMessage refused = Send(Http("wrong"), address, "PWD", FtpDataType.None, "PathNameCreated");
             server.Close();
@@ -121,7 +116,7 @@ namespace Valmebex.Communications.FTP.Tests
             HttpClient http = Http();
 
             HttpResponseMessage unreachable = Send(http, address, "PWD", FtpDataType.None, "PathNameCreated");
-            HttpResponseMessage chosen = Send(http, address, "PWD", FtpDataType.None, "PathNameCreated", null, FtpUri("list"));
+            HttpResponseMessage chosen = Send(http, address, "PWD", FtpDataType.None, "PathNameCreated", null, m_Servers.Uri("list"));
             server.Close();
 
             Assert.Equal("421", Header(unreachable, Shared.REPLY_CODE_HEADER));
@@ -131,7 +126,7 @@ namespace Valmebex.Communications.FTP.Tests
         [Fact]
         public void RestartCloseAndEvents()
         {
-            FtpOverHttpServer server = Start(FtpUri("list"), out Uri address);
+            FtpOverHttpServer server = Start(m_Servers.Uri("list"), out Uri address);
             List<string> events = new List<string>();
             server.RequestReceived += (sender, e) => events.Add("request " + e.Request.HttpMethod);
             server.ResponseComplete += (sender, e) => events.Add("response " + e.Succeeded);
@@ -157,7 +152,7 @@ namespace Valmebex.Communications.FTP.Tests
             File.WriteAllText(m_Servers.Local("http-program/a.txt"), "a");
             int port = FtpServers.FreePort();
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (string argument in new string[] { Path.Combine(AppContext.BaseDirectory, "Valmebex.FtpOverHttp.Server.dll"), port.ToString(), "ftp", FtpUri("list"), "-forceftpfallback" })
+            foreach (string argument in new string[] { Path.Combine(AppContext.BaseDirectory, "Valmebex.FtpOverHttp.Server.dll"), port.ToString(), "ftp", m_Servers.Uri("list"), "-forceftpfallback" })
             {
                 start.ArgumentList.Add(argument);
             }

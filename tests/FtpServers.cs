@@ -60,10 +60,14 @@ namespace Valmebex.Communications.FTP.Tests
             return m_Ports[server];
         }
 
+        public string Uri(string server)
+        {
+            return string.Format("ftp://{0}:{1}/", server == "ipv6" ? "[::1]" : "127.0.0.1", m_Ports[server]);
+        }
+
         public FtpClientSettings Settings(string server, string password = Password)
         {
-            string host = server == "ipv6" ? "[::1]" : "127.0.0.1";
-            return new FtpClientSettings(string.Format("ftp://{0}:{1}/", host, m_Ports[server]), new NetworkCredential(User, password));
+            return new FtpClientSettings(Uri(server), new NetworkCredential(User, password));
         }
 
         /// <summary>

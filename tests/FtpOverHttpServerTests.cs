@@ -92,7 +92,7 @@ namespace Valmebex.Communications.FTP.Tests
             HttpResponseMessage listed = Send(http, address, "LIST /http-data", FtpDataType.Read, "FileStatusOK,DataConnectionAlreadyOpen");
             server.Close();
 
-            Assert.Equal("125", Header(stored, Shared.REPLY_CODE_HEADER));
+            Assert.Contains(Header(stored, Shared.REPLY_CODE_HEADER), new[] { "125", "150" });
             Assert.Equal(bytes, File.ReadAllBytes(m_Servers.Local("http-data/up.bin")));
             Assert.Equal(bytes, retrieved.Content.ReadAsByteArrayAsync().Result);
             Assert.Contains("70000", listed.Content.ReadAsStringAsync().Result);

@@ -30,8 +30,10 @@ namespace Valmebex.Communications.FTP.Tests
             this.Root = Directory.CreateTempSubdirectory("valmebex-ftp-").FullName;
             string certificates = Directory.CreateTempSubdirectory("valmebex-certs-").FullName;
 
-            m_TrustedCA = WriteServerCertificate(System.IO.Path.Combine(certificates, "server.pem"));
-            WriteServerCertificate(System.IO.Path.Combine(certificates, "untrusted.pem"));
+            string trusted = System.IO.Path.Combine(certificates, "server.pem");
+            string untrusted = System.IO.Path.Combine(certificates, "untrusted.pem");
+            m_TrustedCA = WriteServerCertificate(trusted);
+            WriteServerCertificate(untrusted);
 
             using (X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
@@ -40,8 +42,7 @@ namespace Valmebex.Communications.FTP.Tests
             }
 
             ProcessStartInfo start = new ProcessStartInfo("/usr/bin/python3") { RedirectStandardOutput = true };
-            foreach (string argument in new string[] { System.IO.Path.Combine(AppContext.BaseDirectory, "ftpserver.py"), this.Root, User, Password,
-                System.IO.Path.Combine(certificates, "server.pem"), System.IO.Path.Combine(certificates, "untrusted.pem") })
+            foreach (string argument in new string[] { System.IO.Path.Combine(AppContext.BaseDirectory, "ftpserver.py"), this.Root, User, Password, trusted, untrusted })
             {
                 start.ArgumentList.Add(argument);
             }

@@ -23,17 +23,11 @@ namespace Valmebex.Communications.FTP
 
         public bool Do(ResultCommand command, out object result, params string[] arguments)
         {
-            result = null;
+            object attempt = null;
+            bool succeeded = Do<string[]>(values => command(out attempt, values), arguments);
 
-            for (int i = 0; i < m_Times; i++)
-            {
-                if (command(out result, arguments))
-                {
-                    return true;
-                }
-            }
-
-            return false;
+            result = attempt;
+            return succeeded;
         }
 
         public bool Do(Func<string[], bool> command, params string[] arguments)

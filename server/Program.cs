@@ -5,7 +5,7 @@ namespace Valmebex.Communications.FTP.Http
     using System.Threading;
 
     /// <summary>
-    /// Starts the FTP-over-HTTP server: Program PORT PATH FTP-SERVER-URI, until Ctrl+C.
+    /// Starts the FTP-over-HTTP server: Program PORT PATH FTP-SERVER-URI [ALLOWED-FTP-SERVER-URI ...], until Ctrl+C.
     /// </summary>
     public static class Program
     {
@@ -16,11 +16,11 @@ namespace Valmebex.Communications.FTP.Http
 
             if (values.Length < 3)
             {
-                Console.WriteLine("Usage: Valmebex.FtpOverHttp.Server <port> <path> <ftp server uri> [-forceftpfallback]");
+                Console.WriteLine("Usage: Valmebex.FtpOverHttp.Server <port> <path> <ftp server uri> [allowed ftp server uri ...] [-forceftpfallback]");
                 return 1;
             }
 
-            FtpOverHttpServer server = Create(ushort.Parse(values[0]), values[1], new Uri(values[2]));
+            FtpOverHttpServer server = Create(ushort.Parse(values[0]), values[1], new Uri(values[2]), values.Skip(3).Select(value => new Uri(value)).ToArray());
             ManualResetEvent stop = new ManualResetEvent(false);
 
             Console.CancelKeyPress += (sender, e) =>
@@ -39,11 +39,13 @@ namespace Valmebex.Communications.FTP.Http
         }
 
         /// <summary>
-        /// Creates the server with its messages, requests and responses written to the console.
+        /// Creates the server with its messages, requests and responses written to the console,
+        /// and the other FTP servers that a request may name.
         /// </summary>
-        public static FtpOverHttpServer Create(ushort port, string path, Uri ftpServer)
+        public static FtpOverHttpServer Create(ushort port, string path, Uri ftpServer, params Uri[] allowedFtpServers)
         {
             FtpOverHttpServer server = new FtpOverHttpServer(path, port, ftpServer);
+            server.AllowedFtpServers.AddRange(allowedFtpServers);
 
             server.MessageLog += (settings, state, dt, message) =>
             {

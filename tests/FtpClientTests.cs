@@ -59,6 +59,7 @@ namespace Valmebex.Communications.FTP.Tests
         {
             FtpClient client = new FtpClient(m_Servers.Settings("explicit"));
             client.Settings.UseSecurity = true;
+            client.Settings.ServerName = "ftp://127.0.0.1/";
             List<string> commands = LogCommands(client);
 
             Assert.True(client.Connect(), "" + client.GetLastException());
@@ -129,6 +130,7 @@ namespace Valmebex.Communications.FTP.Tests
             Directory.CreateDirectory(m_Servers.Local("exists/here"));
 
             Assert.True(client.CheckDirectoryExists("/exists/here/"));
+            Assert.True(client.CheckDirectoryExists("exists"));
             Assert.False(client.CheckDirectoryExists("/exists/nowhere"));
             Assert.False(client.CheckDirectoryExists("/missing/here"));
             client.Close();
@@ -211,11 +213,15 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.True(client.ListDirectory("/retrieved", out List<FtpStorage> listing));
             FtpStorage file = Assert.Single(listing);
             Assert.True(client.Retrieve(file));
+            MemoryStream again = new MemoryStream();
+            Assert.True(client.ChangeWorkingDirectory("/retrieved"));
+            Assert.True(client.Retrieve("/retrieved", "data.bin", again, 1));
             Assert.False(client.Retrieve("/retrieved", "missing.bin", new MemoryStream(), 1));
             client.Close();
 
             Assert.Equal(bytes, stream.ToArray());
             Assert.Equal(bytes, ((MemoryStream)file.Cache).ToArray());
+            Assert.Equal(bytes, again.ToArray());
             Assert.Equal(bytes.Length, progress.Last());
         }
 
@@ -247,12 +253,19 @@ namespace Valmebex.Communications.FTP.Tests
             Assert.True(client.SendCommand("SIZE a.txt", FtpCodes.FileStatus));
             Assert.False(client.SendCommand("SIZE a.txt", FtpCodes.CommandOK));
             Assert.Equal("213 5", client.GetLastException().Message);
+            int closed = FtpServers.FreePort();
+            Assert.False(client.SendCommand(string.Format("PORT 127,0,0,1,{0},{1}", closed >> 8, closed & 0xFF)));
+            Assert.Equal(FtpCodes.CantOpenDataConnection, Assert.IsType<CommandFailedException>(client.GetLastException()).FtpReply.Code);
+            Assert.True(client.SendCommand("NOOP"));
 
             MemoryStream names = new MemoryStream();
             Assert.True(client.SendCommand("NLST /commands", names, FtpDataType.Read, new[] { FtpCodes.FileStatusOK, FtpCodes.DataConnectionAlreadyOpen }));
+            string listed = string.Empty;
+            Assert.True(client.SendCommand("NLST /commands", ref listed, FtpDataType.Read, new[] { FtpCodes.FileStatusOK, FtpCodes.DataConnectionAlreadyOpen }));
             client.Close();
 
             Assert.Contains("a.txt", Encoding.UTF8.GetString(names.ToArray()));
+            Assert.Contains("a.txt", listed);
         }
 
         private static void AssertListsInMode(FtpServers servers, string server, string expectedCommand, Action<FtpClientSettings> configure)
@@ -359,7 +372,8 @@ namespace Valmebex.Communications.FTP.Tests
         [Fact]
         public void PathHelpers()
         {
-            Assert.Equal("a/b/c", FtpClient.PathCombine("/a/", "b", "c/"));
+            Assert.Equal("/a/b/c", FtpClient.PathCombine("/a/", "b", "c/"));
+            Assert.Equal("a/b", FtpClient.PathCombine("a", "b"));
             Assert.Equal("/c", FtpClient.PathCombine("/", "c"));
             Assert.Equal("a/b/", FtpClient.FormatPath("a", "b"));
             Assert.Equal("a/b/f.txt", FtpClient.FormatFilePath("f.txt", "a", "b"));

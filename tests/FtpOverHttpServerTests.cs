@@ -23,10 +23,10 @@ namespace Valmebex.Communications.FTP.Tests
         }
 
         // The server as the program joins it, on a free port, with its address.
-        private FtpOverHttpServer Start(string ftpServerUri, out Uri address)
+        private FtpOverHttpServer Start(string ftpServerUri, out Uri address, params Uri[] allowedFtpServers)
         {
             ushort port = (ushort)FtpServers.FreePort();
-            FtpOverHttpServer server = Program.Create(port, "ftp", new Uri(ftpServerUri));
+            FtpOverHttpServer server = Program.Create(port, "ftp", new Uri(ftpServerUri), allowedFtpServers);
             server.Start();
             address = new Uri(string.Format("http://127.0.0.1:{0}/ftp/", port));
             return server;
@@ -104,23 +104,27 @@ namespace Valmebex.Communications.FTP.Tests
             FtpOverHttpServer server = Start(m_Servers.Uri("list"), out Uri address);
 
             HttpResponseMessage refused = Send(Http("wrong"), address, "PWD", FtpDataType.None, "PathNameCreated");
+            string information = Http().GetStringAsync(address).Result;
             server.Close();
 
             Assert.Equal("530", Header(refused, Shared.REPLY_CODE_HEADER));
+            Assert.DoesNotContain("Active sessions:", information);
         }
 
         [Fact]
         public void ServerUriHeaderChoosesTheFtpServer()
         {
-            FtpOverHttpServer server = Start("ftp://127.0.0.1:1/", out Uri address);
+            FtpOverHttpServer server = Start("ftp://127.0.0.1:1/", out Uri address, new Uri(m_Servers.Uri("list")));
             HttpClient http = Http();
 
             HttpResponseMessage unreachable = Send(http, address, "PWD", FtpDataType.None, "PathNameCreated");
             HttpResponseMessage chosen = Send(http, address, "PWD", FtpDataType.None, "PathNameCreated", null, m_Servers.Uri("list"));
+            HttpResponseMessage notAllowed = Send(http, address, "PWD", FtpDataType.None, "PathNameCreated", null, m_Servers.Uri("mlsd"));
             server.Close();
 
             Assert.Equal("421", Header(unreachable, Shared.REPLY_CODE_HEADER));
             Assert.Equal("257", Header(chosen, Shared.REPLY_CODE_HEADER));
+            Assert.Equal("421", Header(notAllowed, Shared.REPLY_CODE_HEADER));
         }
 
         [Fact]

@@ -73,6 +73,8 @@ namespace Valmebex.Communications.FTP.Tests
             RETR retr = new RETR("a.xml");
             Assert.True(retr.Parse(Reply("150 Opening ASCII mode data connection for a.xml (6859274 bytes).")));
             Assert.Equal(6859274, retr.Size);
+            Assert.True(retr.Parse(Reply("150 Opening data connection for notes (old) (2.txt")));
+            Assert.Equal(0, retr.Size);
 
             PWD pwd = new PWD();
             Assert.True(pwd.Parse(Reply("257 \"/some dir\" is the current directory.")));

@@ -329,8 +329,8 @@ namespace Valmebex.Communications.FTP
         public bool CheckDirectoryExists(string directoryPath)
         {
             directoryPath = directoryPath.TrimEnd('/');
-            string directoryName = directoryPath.Substring(directoryPath.LastIndexOf('/')).Trim('/');
-            string path = directoryPath.Remove(directoryPath.LastIndexOf('/'));
+            string directoryName = directoryPath.Substring(directoryPath.LastIndexOf('/') + 1).Trim('/');
+            string path = directoryPath.Remove(directoryPath.LastIndexOf('/') + 1);
 
             List<FtpStorage> results = new List<FtpStorage>();
 
@@ -568,6 +568,7 @@ namespace Valmebex.Communications.FTP
         public virtual bool Retrieve(string a_strDirectory, string a_strFileName, Stream stream, long size)
         {
             bool success = true;
+            long start = stream.CanSeek ? stream.Position : 0;
 
             lock (lockConnection)
             {
@@ -591,10 +592,12 @@ namespace Valmebex.Communications.FTP
 
                 long filesize;
                 long.TryParse(reply.Message, out filesize);
-                if (filesize != size && filesize > 0)
+                if (filesize != size && filesize > 0 && stream.CanSeek)
                 {
                     lock (lockConnection)
                     {
+                        //Replace the first download rather than append to it
+                        stream.SetLength(start);
                         success = FtpRetry.Times(m_intMaxRetries).Do(RETR, new RETRStreamArgs(a_strDirectory, a_strFileName, stream));
                     }
                 }
@@ -658,7 +661,8 @@ namespace Valmebex.Communications.FTP
             StringBuilder sb = new StringBuilder();
             foreach (string section in sections)
             {
-                sb.Append(section.Trim('/'));
+                //Keep the leading slash of an absolute path
+                sb.Append(sb.Length == 0 ? section.TrimEnd('/') : section.Trim('/'));
                 sb.Append('/');
             }
             return sb.ToString().Remove(--sb.Length);
@@ -728,7 +732,7 @@ namespace Valmebex.Communications.FTP
                 bool success = false;
                 try
                 {
-                    NetworkStream stream = m_ctrlClient.GetStream();
+                    NetworkStream stream = m_ctrlClient?.GetStream();
 
                     if (IsConnected)
                     {
@@ -845,9 +849,9 @@ namespace Valmebex.Communications.FTP
         /// <param name="dataDirection">The direction (read/write) to expect while communicating with the server via stream.</param>
         /// <param name="expectedCodes">The expected server return codes for the operation.</param>
         /// <returns></returns>
-        public bool SendCommand(string dataCommand, string data, FtpDataType dataDirection, IEnumerable<FtpCodes> expectedCodes, TransferProgressCallback callback = null)
+        public bool SendCommand(string dataCommand, ref string data, FtpDataType dataDirection, IEnumerable<FtpCodes> expectedCodes, TransferProgressCallback callback = null)
         {
-            return SendCommand(new Custom(dataCommand, dataDirection, expectedCodes.ToArray()), data, null);
+            return SendCommand(new Custom(dataCommand, dataDirection, expectedCodes.ToArray()), ref data, null);
         }
 
         /// <summary>
@@ -865,18 +869,19 @@ namespace Valmebex.Communications.FTP
         }
         #endregion Data Connection Transmission:  Out-dated
 
-        public bool SendCommand(FtpDataCommand dataCommand, string data, TransferProgressCallback callback = null)
+        public bool SendCommand(FtpDataCommand dataCommand, ref string data, TransferProgressCallback callback = null)
         {
             bool success = false;
 
-            using (MemoryStream memory = StringToStream(data))
+            using (MemoryStream memory = new MemoryStream())
             {
                 using (var streamResult = StringToStream(data))
                 {
-                    success = SendCommand(dataCommand, streamResult, callback);
+                    success = SendCommand(dataCommand, dataCommand.DataDirection == FtpDataType.Read ? memory : streamResult, callback);
                     if (dataCommand.DataDirection == FtpDataType.Read)
                     {
                         //Prepare for any returned result
+                        memory.Seek(0, SeekOrigin.Begin);
                         using (StreamReader reader = new StreamReader(memory))
                         {
                             data = reader.ReadToEnd();
@@ -1499,6 +1504,7 @@ namespace Valmebex.Communications.FTP
                 {
                     //This triggers a callback to set the client data, when a tcp connection is established to the server.  Data -Must- be set by callback in a separate thread, as we block
                     //until the callback is fired.
+                    ManualResetEvent accepted = new ManualResetEvent(false);
                     m_DataListener.BeginAcceptTcpClient(res =>
                     {
                         //Note: if the socket receiving the connection gets killed, this call is aborted.  We want to continue trying, as there are multiple reasons a connection may be
@@ -1514,7 +1520,10 @@ namespace Valmebex.Communications.FTP
                         catch
                         {
                         }
-                    }, m_DataListener).AsyncWaitHandle.WaitOne(20 * 1000);
+
+                        accepted.Set();
+                    }, m_DataListener);
+                    accepted.WaitOne(20 * 1000);
                     //If no connection is made in 20 seconds, timeout.  Many ftp implementations of active mode not connected right away.
 
                     CloseActiveModeListener();
@@ -1593,7 +1602,7 @@ namespace Valmebex.Communications.FTP
             X509CertificateCollection myClientCertificates = new X509CertificateCollection();
 
             //Dot Net 3.0 SP1 apparently may break backwards compatibility - realizing this must be explicit.
-            sslStream.AuthenticateAsClient(m_FtpClientSettings.ServerName, myClientCertificates, SslProtocols.Tls12, false);
+            sslStream.AuthenticateAsClient(m_FtpClientSettings.ServerName.Replace("ftp://", "").Trim('/'), myClientCertificates, SslProtocols.Tls12, false);
 
             //If we secured the control stream we want to setup streams otherwise setup our data stream
             if (IsControl)

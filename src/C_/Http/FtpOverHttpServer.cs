@@ -22,6 +22,11 @@ namespace Valmebex.Communications.FTP.Http
 
         public Uri FtpServer { get; set; }
 
+        /// <summary>
+        /// The other FTP servers that a request may name in its FtpServerUri header.
+        /// </summary>
+        public List<Uri> AllowedFtpServers { get; private set; }
+
         public Boolean IsListening { get { return m_Listener != null && m_Listener.IsListening; } }
 
         private HttpListener m_Listener;
@@ -35,6 +40,7 @@ namespace Valmebex.Communications.FTP.Http
             this.Path = path;
             this.Port = port;
             this.FtpServer = ftpServer;
+            this.AllowedFtpServers = new List<Uri>();
         }
 
         public void Start()
@@ -82,7 +88,17 @@ namespace Valmebex.Communications.FTP.Http
                     {
                         gettingRequest = false;
 
-                        HttpListenerContext context = m_Listener.EndGetContext(res);
+                        HttpListenerContext context;
+
+                        try
+                        {
+                            context = m_Listener.EndGetContext(res);
+                        }
+                        catch
+                        {
+                            // The listener was closed or restarted while waiting
+                            return;
+                        }
                         
                         ActOnRequest(context);
                     },
@@ -272,7 +288,7 @@ namespace Valmebex.Communications.FTP.Http
                 {
                     Uri requestedServerUri = null;
 
-                    if (Uri.TryCreate(context.Request.Headers[Shared.SERVERURI_HEADER], UriKind.Absolute, out requestedServerUri))
+                    if (Uri.TryCreate(context.Request.Headers[Shared.SERVERURI_HEADER], UriKind.Absolute, out requestedServerUri) && this.AllowedFtpServers.Contains(requestedServerUri))
                     {
                         ftpServerUri = requestedServerUri;
                     }
@@ -308,6 +324,23 @@ namespace Valmebex.Communications.FTP.Http
         private void CloseClient(FtpClient client)
         {
             client.MessageLog -= new FtpClient.MessageLogHandler(client_MessageLog);
+
+            lock (m_ClientCache)
+            {
+                foreach (KeyValuePair<String, FtpClientCacheEntry> keyValue in m_ClientCache.ToArray())
+                {
+                    if (keyValue.Value.Client == client)
+                    {
+                        keyValue.Value.UseCount--;
+                    }
+
+                    // Drop the sessions that no request uses and whose FTP connection has ended
+                    if (keyValue.Value.UseCount == 0 && !keyValue.Value.Client.IsConnected)
+                    {
+                        m_ClientCache.Remove(keyValue.Key);
+                    }
+                }
+            }
         }
 
         private String GetCacheKey(HttpListenerContext context, Uri ftpServerUri)

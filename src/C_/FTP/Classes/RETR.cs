@@ -22,7 +22,7 @@ namespace Valmebex.Communications.FTP.Commands
             int index2 = reply.Message.LastIndexOf(')');
 
             // Invalid response was received.
-            if (index1 == -1 || index2 == -1)
+            if (index1 == 0 || index2 < index1)
             {
                 this.Size = 0;
             }

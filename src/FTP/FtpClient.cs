@@ -143,6 +143,12 @@ namespace Valmebex.Communications.FTP
             }
         }
 
+        //Server name or IP without the scheme prefix, for the socket and the certificate check
+        private string ServerNameOrIP
+        {
+            get { return m_FtpClientSettings.ServerName.Replace("ftp://", "").Trim('/'); }
+        }
+
         public FtpClient(FtpClientSettings a_FtpServerSetup)
         {
             ReconnectOnDataConnectionFailure = true;
@@ -187,7 +193,7 @@ namespace Valmebex.Communications.FTP
                     int port = CheckSecurity(System.Net.SecurityProtocolType.Ssl3) ? m_FtpClientSettings.SSLPort : m_FtpClientSettings.Port;
 
                     //Determine if server address is name or IP
-                    string serverNameOrIP = m_FtpClientSettings.ServerName.Replace("ftp://", "").Trim('/');
+                    string serverNameOrIP = ServerNameOrIP;
                     //Bind the local end point of the control connection to the requested source port
                     m_ResolvedServerAddress = ResolveServerIP(serverNameOrIP);
                     m_ctrlClient = new TcpClient(new IPEndPoint(m_ResolvedServerAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, sourcePort));
@@ -1602,7 +1608,7 @@ namespace Valmebex.Communications.FTP
             X509CertificateCollection myClientCertificates = new X509CertificateCollection();
 
             //Dot Net 3.0 SP1 apparently may break backwards compatibility - realizing this must be explicit.
-            sslStream.AuthenticateAsClient(m_FtpClientSettings.ServerName.Replace("ftp://", "").Trim('/'), myClientCertificates, SslProtocols.Tls12, false);
+            sslStream.AuthenticateAsClient(ServerNameOrIP, myClientCertificates, SslProtocols.Tls12, false);
 
             //If we secured the control stream we want to setup streams otherwise setup our data stream
             if (IsControl)

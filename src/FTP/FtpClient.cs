@@ -2005,8 +2005,8 @@ namespace Valmebex.Communications.FTP
         private bool RETR(RETRStreamArgs args)
         {
             //Form the RETR command with the directory path
-            string destPath = PathCombine(args.Directory, args.Filename);
-            RETR retr = new RETR(destPath);
+            string filePath = PathCombine(args.Directory, args.Filename);
+            RETR retr = new RETR(filePath);
             return SendCommand(retr, args.OutputStream, (current, timeTaken) =>
             {
                 if (DownloadProgress != null)
@@ -2020,9 +2020,9 @@ namespace Valmebex.Communications.FTP
 
         #region RMD - Remove Directory
 
-        private bool RMD(params string[] a_strNewDirectory)
+        private bool RMD(params string[] a_strDirectory)
         {
-            RMD command = new RMD(a_strNewDirectory[0]);
+            RMD command = new RMD(a_strDirectory[0]);
             return SendCommand(command, true);
         }
 

@@ -10,10 +10,10 @@ namespace Valmebex.Communications.FTP.Commands
             }
         }
 
-        public RNTO(string a_strRenameFrom)
+        public RNTO(string a_strRenameTo)
             : base("RNTO", FtpCodes.RequestedFileActionOK)
         {
-            m_Parameters = a_strRenameFrom;
+            m_Parameters = a_strRenameTo;
         }
     }
 }

@@ -192,12 +192,10 @@ namespace Valmebex.Communications.FTP
                 {
                     int port = CheckSecurity(System.Net.SecurityProtocolType.Ssl3) ? m_FtpClientSettings.SSLPort : m_FtpClientSettings.Port;
 
-                    //Determine if server address is name or IP
-                    string serverNameOrIP = ServerNameOrIP;
                     //Bind the local end point of the control connection to the requested source port
-                    m_ResolvedServerAddress = ResolveServerIP(serverNameOrIP);
+                    m_ResolvedServerAddress = ResolveServerIP(ServerNameOrIP);
                     m_ctrlClient = new TcpClient(new IPEndPoint(m_ResolvedServerAddress.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, sourcePort));
-                    m_ctrlClient.Connect(serverNameOrIP, port);
+                    m_ctrlClient.Connect(ServerNameOrIP, port);
 
                     if (CheckSecurity(System.Net.SecurityProtocolType.Ssl3))
                         SetupSecureConnection(m_ctrlClient.GetStream(), true);
@@ -400,12 +398,12 @@ namespace Valmebex.Communications.FTP
                 if (m_serverFeatures.Features.Contains(new MLSD(string.Empty).CommandPrefix))
                 {
                     listingType = DirectoryListingType.MLSD;
-                    success = FtpRetry.Times(1).Do(MLSDRaw, out rawListing, a_strDirectory);
+                    success = FtpRetry.Times(m_intOnce).Do(MLSDRaw, out rawListing, a_strDirectory);
                 }
                 else
                 {
                     listingType = DirectoryListingType.LIST;
-                    success = FtpRetry.Times(1).Do(LISTRaw, out rawListing, a_strDirectory);
+                    success = FtpRetry.Times(m_intOnce).Do(LISTRaw, out rawListing, a_strDirectory);
                 }
 
                 listing = (string)rawListing;
@@ -568,7 +566,7 @@ namespace Valmebex.Communications.FTP
         #region Retrieve
         public bool Retrieve(FtpStorage file)
         {
-            return Retrieve(file.Path, file.Name, file.Cache, (long)file.Size);
+            return Retrieve(file.Path, file.Name, file.Cache, file.Size);
         }
 
         public virtual bool Retrieve(string a_strDirectory, string a_strFileName, Stream stream, long size)
@@ -746,7 +744,7 @@ namespace Valmebex.Communications.FTP
 
                         while (stream.DataAvailable)
                         {
-                            stream.Read(bytes, 0, 1024);
+                            stream.Read(bytes, 0, bytes.Length);
                         }
                     }
 
@@ -1216,7 +1214,7 @@ namespace Valmebex.Communications.FTP
 
             foreach (int localPort in m_KnownFallbackPorts)
             {
-                if (localPort != (currentLocalPort))
+                if (localPort != currentLocalPort)
                 {
                     FireMessageLog(MessageState.Status, string.Format("Attempting connection on local port {0}", localPort));
                     if ((connected = Reconnect(localPort)))
@@ -1367,7 +1365,7 @@ namespace Valmebex.Communications.FTP
                 else
                 {
                     PASV pasv = new PASV();
-                    EPSV epsv = new EPSV((((IPEndPoint)m_ctrlClient.Client.RemoteEndPoint)));
+                    EPSV epsv = new EPSV((IPEndPoint)m_ctrlClient.Client.RemoteEndPoint);
 
                     if ((m_ctrlClient.Client.AddressFamily == AddressFamily.InterNetworkV6) && (SendCommand(epsv, true)))
                     {
@@ -1418,7 +1416,7 @@ namespace Valmebex.Communications.FTP
 
                     if (m_ctrlClient.Client.AddressFamily == AddressFamily.InterNetworkV6)
                     {
-                        var command = new EPRT(new IPEndPoint(endpointCommand.Address, endpointCommand.Port));
+                        var command = new EPRT(endpointCommand);
                         connected = SendCommand(command, true);
                     }
                     else

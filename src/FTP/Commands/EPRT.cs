@@ -23,7 +23,7 @@ namespace Valmebex.Communications.FTP.Commands
             int addressFamily = m_Endpoint.AddressFamily == AddressFamily.InterNetwork ? 1 : 2;
             string address = m_Endpoint.Address.ToString();
 
-            return string.Format("{0} |{1}|{2}|{3}|", CommandPrefix, addressFamily, address, m_Endpoint.Port.ToString());
+            return string.Format("{0} |{1}|{2}|{3}|", CommandPrefix, addressFamily, address, m_Endpoint.Port);
         }
 
         protected override void OnParse(FtpReply reply)

@@ -176,7 +176,7 @@ namespace Valmebex.Communications.FTP.Http
                         }
                         else
                         {
-                            reply = new FtpReply(FtpCodes.ServiceNotAvailable, client.GetLastException().Message);
+                            reply = new FtpReply(FtpCodes.ServiceNotAvailable, exception.Message);
                         }
                     }
 
